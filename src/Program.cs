@@ -1,0 +1,17 @@
+using System;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows.Forms;
+
+namespace FriendLauncher
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            ApplicationConfiguration.Initialize();
+            Application.Run(new MainForm());
+        }
+    }
+}
