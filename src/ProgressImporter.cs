@@ -35,8 +35,8 @@ public static partial class ProgressImporter
     })
     { Timeout = TimeSpan.FromSeconds(60) };
 
-    [GeneratedRegex("\"templateId\":\\s*\"([0-9a-f]{24}) (successMessageText|startedMessageText|failMessageText)\"")]
-    private static partial Regex QuestMessage();
+    private static readonly Regex QuestMessagePattern = new("\"templateId\":\\s*\"([0-9a-f]{24}) (successMessageText|startedMessageText|failMessageText)\"");
+    private static Regex QuestMessage() => QuestMessagePattern;
 
     /// <summary>Dossiers du jeu officiel pouvant contenir des journaux de notifications.</summary>
     public static List<string> FindLogFolders()

@@ -887,7 +887,7 @@ public sealed class MainForm : Form
         if (result.Failed.Count > 0)
         {
             ShowMessage(
-                $"Ces mods n'ont pas pu être déplacés :{Environment.NewLine}{string.Join(Environment.NewLine, result.Failed.Select(f => "• " + f.Path))}{Environment.NewLine}{Environment.NewLine}Ferme le jeu s'il tourne, puis recommence.");
+                $"Ces mods n'ont pas pu être déplacés :{Environment.NewLine}{string.Join(Environment.NewLine, result.Failed.Select(f => "• " + f.Entry))}{Environment.NewLine}{Environment.NewLine}Ferme le jeu s'il tourne, puis recommence.");
             return false;
         }
         if (!launching)
