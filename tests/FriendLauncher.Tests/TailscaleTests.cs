@@ -1,0 +1,57 @@
+using Xunit;
+using static FriendLauncher.TailscaleState;
+
+namespace FriendLauncher.Tests;
+
+public class TailscaleTests
+{
+    [Fact]
+    public async Task StatusFollowsTheTunnelAndLoginLogsIn()
+    {
+        using var env = new Env();
+        env.Set("ProgramFiles", Stubs.TempDir());
+        env.Set("TAILSCALE_STUB_STATE", Path.Combine(Stubs.TempDir(), "state.json"));
+        Task<TailscaleStatus> Status() => Tailscale.GetStatusAsync("100.64.0.9");
+
+        Assert.Equal(new(NotInstalled, null), await Status());
+        env.Set("ProgramFiles", Path.Combine(Stubs.Root, "stubs"));
+        Assert.Equal(new(NotRunning, null), await Status());
+        Stubs.Run("Tailscale/tailscale-ipn.exe");
+        Assert.Equal(new(NeedsLogin, null), await Status());
+
+        var log = new Log();
+        await Tailscale.LoginAsync(log, CancellationToken.None);
+        Assert.Contains(log, line => line.Contains("https://"));
+        var (state, login) = await Status();
+        Assert.Equal(ServerNotShared, state);
+        Assert.Contains("@", login);
+        Stubs.Run("Tailscale/tailscale.exe", "share", "100.64.0.9");
+        Assert.Equal(new(Ready, login), await Status());
+        Stubs.Run("Tailscale/tailscale.exe", "down");
+        Assert.Equal(new(Disconnected, login), await Status());
+    }
+}
+
+internal sealed class Log : List<string>, IProgress<string>
+{
+    public void Report(string value) => Add(value);
+}
+
+/// <summary>Sets environment variables and puts the previous values back when disposed.</summary>
+internal sealed class Env : IDisposable
+{
+    private readonly Dictionary<string, string?> _saved = [];
+
+    public void Set(string name, string? value)
+    {
+        if (!_saved.ContainsKey(name))
+            _saved[name] = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    public void Dispose()
+    {
+        foreach (var saved in _saved)
+            Environment.SetEnvironmentVariable(saved.Key, saved.Value);
+    }
+}
