@@ -9,7 +9,7 @@ namespace FriendLauncher;
 /// <summary>Confirmation de l'import : quelles quêtes, pour quel profil, à quel niveau.</summary>
 public sealed class ProgressImportDialog : Form
 {
-    private readonly ComboBox _profiles = new() { DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly ComboBox _profiles = new() { DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true };
     private readonly NumericUpDown _level = new() { Minimum = 1, Maximum = 79 };
 
     public SptProfileRef? SelectedProfile => _profiles.SelectedItem as SptProfileRef;

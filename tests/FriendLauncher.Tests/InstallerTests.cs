@@ -18,12 +18,10 @@ public sealed class InstallerTests : IClassFixture<InstallerTests.Sample>, IDisp
         public void Dispose() => Directory.Delete(Dir, true);
     }
 
-    private sealed class Reporter<T>(Action<T> action) : IProgress<T> { public void Report(T value) => action(value); }
-
     private const string UninstallKey = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\EscapeFromTarkov";
     private readonly string _dir = Stubs.TempDir(), _pack, _install, _url;
     private readonly Process _server;
-    private readonly List<string> _log = [];
+    private readonly Log _log = new();
 
     public InstallerTests(Sample sample)
     {
@@ -51,7 +49,7 @@ public sealed class InstallerTests : IClassFixture<InstallerTests.Sample>, IDisp
     }
 
     private Installer Make(bool lowSpec = false) =>
-        new(_install, _url, new Reporter<string>(_log.Add), new Reporter<(long, long)>(_ => { }), lowSpec);
+        new(_install, _url, _log, new Progress<(long Done, long Total)>(), lowSpec);
 
     private async Task<(int, int)> Sync(bool lowSpec = false)
     {

@@ -31,27 +31,3 @@ public class TailscaleTests
         Assert.Equal(new(Disconnected, login), await Status());
     }
 }
-
-internal sealed class Log : List<string>, IProgress<string>
-{
-    public void Report(string value) => Add(value);
-}
-
-/// <summary>Sets environment variables and puts the previous values back when disposed.</summary>
-internal sealed class Env : IDisposable
-{
-    private readonly Dictionary<string, string?> _saved = [];
-
-    public void Set(string name, string? value)
-    {
-        if (!_saved.ContainsKey(name))
-            _saved[name] = Environment.GetEnvironmentVariable(name);
-        Environment.SetEnvironmentVariable(name, value);
-    }
-
-    public void Dispose()
-    {
-        foreach (var saved in _saved)
-            Environment.SetEnvironmentVariable(saved.Key, saved.Value);
-    }
-}
