@@ -287,20 +287,15 @@ public sealed class Installer(string installDir, string packUrl, IProgress<strin
     /// <summary>Unzips into the install folder, over what is there, and returns the files written.</summary>
     private List<string> Extract(string zip)
     {
-        var temp = Path.Combine(LauncherDir, "extract");
-        if (Directory.Exists(temp))
-            Directory.Delete(temp, recursive: true);
-        ZipFile.ExtractToDirectory(zip, temp);
+        using var archive = ZipFile.OpenRead(zip);
         var written = new List<string>();
-        foreach (var file in Directory.GetFiles(temp, "*", SearchOption.AllDirectories))
+        foreach (var entry in archive.Entries.Where(file => file.Name.Length > 0)) // folders have no name
         {
-            var target = Path.Combine(installDir, Path.GetRelativePath(temp, file));
+            var target = Path.Combine(installDir, entry.FullName);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Delete(target);
-            File.Move(file, target);
+            entry.ExtractToFile(target, overwrite: true);
             written.Add(target);
         }
-        Directory.Delete(temp, recursive: true);
         return written;
     }
 
