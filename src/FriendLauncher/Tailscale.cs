@@ -102,14 +102,7 @@ public static class Tailscale
                 if (!url.StartsWith("https://"))
                     continue;
                 log.Report("Connexion à Tailscale dans ton navigateur : " + url);
-                try
-                {
-                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
-                }
-                catch (Win32Exception)
-                {
-                    log.Report("Le navigateur ne s'est pas ouvert : ouvre toi-même cette adresse pour te connecter.");
-                }
+                Process.Start("explorer.exe", url)?.Dispose();
             }
             await process.WaitForExitAsync();
         }

@@ -644,7 +644,7 @@ public sealed class MainForm : Form
         var question = $"Pour que tes amis puissent rejoindre les raids que TU héberges, ton PC doit être partagé avec chacun d'eux dans Tailscale. C'est à faire une seule fois :{Environment.NewLine}{Environment.NewLine}1. Sur la page qui va s'ouvrir, connecte-toi à ton compte Tailscale.{Environment.NewLine}2. Sur la ligne de ton PC (« {Environment.MachineName.ToLowerInvariant()} »), clique sur « … » puis « Share… ».{Environment.NewLine}3. Copie le lien d'invitation et envoie-le à UN ami. Recommence pour chaque ami : un lien par personne.{Environment.NewLine}4. Chaque ami ouvre son lien et accepte.{Environment.NewLine}{Environment.NewLine}Le launcher autorise aussi le jeu dans ton pare-feu Windows (Windows te le demande une fois).{Environment.NewLine}{Environment.NewLine}Ouvrir la page Tailscale maintenant ?";
 
         if (MessageBox.Show(this, question, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-            Process.Start(new ProcessStartInfo("https://login.tailscale.com/admin/machines") { UseShellExecute = true });
+            Process.Start("explorer.exe", "https://login.tailscale.com/admin/machines");
     }
 
     private void UpdateLowSpecLabel()

@@ -11,6 +11,9 @@ public class TailscaleTests
         using var env = new Env();
         env.Set("ProgramFiles", Stubs.TempDir());
         env.Set("TAILSCALE_STUB_STATE", Path.Combine(Stubs.TempDir(), "state.json"));
+        env.Set("PATH", Stubs.Path("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var browser = Path.Combine(Stubs.TempDir(), "browser.log");
+        env.Set("BROWSER_STUB_LOG", browser);
         Task<TailscaleStatus> Status() => Tailscale.GetStatusAsync("100.64.0.9");
 
         Assert.Equal(new(NotInstalled, null), await Status());
@@ -21,7 +24,7 @@ public class TailscaleTests
 
         var log = new Log();
         await Tailscale.LoginAsync(log, CancellationToken.None);
-        Assert.Contains(log, line => line.Contains("https://"));
+        Assert.StartsWith("https://", File.ReadAllText(browser)); // the login address opened in the browser
         var (state, login) = await Status();
         Assert.Equal(ServerNotShared, state);
         Assert.Contains("@", login);
