@@ -10,7 +10,6 @@ public class HostFirewallTests
         var game = Stubs.TempDir();
         using var env = new Env();
         env.Set("FIREWALL_STUB_STATE", Path.Combine(Stubs.TempDir(), "rules.json"));
-        env.Set("PATH", Stubs.Path("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var log = new Log();
 
         await HostFirewall.EnsureAsync(game, log);

@@ -10,11 +10,7 @@ public sealed class InstallerTests : IClassFixture<InstallerTests.Sample>, IDisp
     public sealed class Sample : IDisposable
     {
         public readonly string Dir = Stubs.TempDir();
-        public Sample()
-        {
-            Stubs.Run("sample", Dir);
-            Environment.SetEnvironmentVariable("PATH", Stubs.Path("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        }
+        public Sample() => Stubs.Run("sample", Dir);
         public void Dispose() => Directory.Delete(Dir, true);
     }
 

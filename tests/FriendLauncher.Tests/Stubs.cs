@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
-// The tests change PATH, ProgramFiles and Mono's registry: one at a time.
+// The tests change the environment, ProgramFiles and Mono's registry: one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace FriendLauncher.Tests;
@@ -12,6 +12,10 @@ namespace FriendLauncher.Tests;
 internal static class Stubs
 {
     public static readonly string Root = FindRoot();
+
+    // The launcher finds PowerShell and Explorer on PATH, as stubs/start runs it.
+    static Stubs() =>
+        Environment.SetEnvironmentVariable("PATH", Path("bin") + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
     public static string Path(string relative) => System.IO.Path.Combine(Root, "stubs", relative);
 

@@ -11,7 +11,6 @@ public class TailscaleTests
         using var env = new Env();
         env.Set("ProgramFiles", Stubs.TempDir());
         env.Set("TAILSCALE_STUB_STATE", Path.Combine(Stubs.TempDir(), "state.json"));
-        env.Set("PATH", Stubs.Path("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         var browser = Path.Combine(Stubs.TempDir(), "browser.log");
         env.Set("BROWSER_STUB_LOG", browser);
         Task<TailscaleStatus> Status() => Tailscale.GetStatusAsync("100.64.0.9");
