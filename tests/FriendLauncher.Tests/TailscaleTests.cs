@@ -23,6 +23,8 @@ public class TailscaleTests
 
         var log = new Log();
         await Tailscale.LoginAsync(log, CancellationToken.None);
+        for (int i = 0; i < 100 && !(File.Exists(browser) && File.ReadAllText(browser).EndsWith("\n")); i++)
+            await Task.Delay(100); // the browser is started, not waited for
         Assert.StartsWith("https://", File.ReadAllText(browser)); // the login address opened in the browser
         var (state, login) = await Status();
         Assert.Equal(ServerNotShared, state);
