@@ -18,6 +18,7 @@ public sealed class InstallerTests : IClassFixture<InstallerTests.Sample>, IDisp
     private readonly string _dir = Stubs.TempDir(), _pack, _install, _url;
     private readonly Process _server;
     private readonly Log _log = new();
+    private readonly Env _env = new();
 
     public InstallerTests(Sample sample)
     {
@@ -28,7 +29,7 @@ public sealed class InstallerTests : IClassFixture<InstallerTests.Sample>, IDisp
             File.Copy(file, target);
         }
         (_pack, _install) = (Path.Combine(_dir, "pack"), Path.Combine(_dir, "install"));
-        Environment.SetEnvironmentVariable("FIREWALL_STUB_STATE", Path.Combine(_dir, "firewall.json"));
+        _env.Set("FIREWALL_STUB_STATE", Path.Combine(_dir, "firewall.json"));
         using (var key = Registry.LocalMachine.CreateSubKey(UninstallKey))
             key.SetValue("InstallLocation", Path.Combine(_dir, "official"));
         int port = Stubs.FreePort();
@@ -42,6 +43,7 @@ public sealed class InstallerTests : IClassFixture<InstallerTests.Sample>, IDisp
         _server.WaitForExit(5000);
         Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
         Directory.Delete(_dir, true);
+        _env.Dispose();
     }
 
     private Installer Make(bool lowSpec = false) =>
