@@ -61,6 +61,14 @@ public class IncompatibleModsTests(BuiltGame built) : IClassFixture<BuiltGame>
             Directory.GetFiles(result.Folder, "*", SearchOption.AllDirectories).Select(f => f.Substring(result.Folder.Length + 1)).OrderBy(f => f, StringComparer.Ordinal));
         Assert.True(File.Exists(Path.Combine(dir, "BepInEx", "plugins", "Mixed", "Fits.dll")));
         Assert.Empty(IncompatibleMods.Analyze(dir));
+
+        // A partial item whose first file moved before a later one failed: the moved file is kept.
+        File.Copy(Path.Combine(built.Dir, "OldMod.dll"), Path.Combine(dir, "BepInEx", "plugins", "Mixed", "Stale.dll"));
+        var v311 = new Version(3, 11, 0, 0);
+        var half = IncompatibleMods.MoveAside(dir, [new SetAsideItem("Mixed", false, [new("Mixed/Stale.dll", v311), new("Mixed/Gone.dll", v311)])], new DateTime(2025, 1, 2, 3, 4, 5));
+        Assert.Empty(half.Moved);
+        Assert.Equal("Mixed", Assert.Single(half.Failed).Entry);
+        Assert.True(File.Exists(Path.Combine(half.Folder, "Mixed", "Stale.dll")));
         Directory.Delete(dir, true);
     }
 }

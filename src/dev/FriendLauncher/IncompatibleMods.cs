@@ -111,7 +111,7 @@ public static class IncompatibleMods
       }
     }
 
-    if (movedItems.Count == 0) Directory.Delete(destination, recursive: true);
+    if (!Directory.EnumerateFileSystemEntries(destination).Any()) Directory.Delete(destination);
     else File.WriteAllText(Path.Combine(destination, "LISEZMOI.txt"),
       "Ces mods ont été mis de côté par le launcher : ils sont faits pour une autre version de SPT et empêchaient le jeu de démarrer." + Environment.NewLine +
       "Pour en remettre un, replace son dossier (ou son fichier) dans BepInEx\\plugins ; il ne marchera que s'il existe en version SPT 4.1." + Environment.NewLine);
