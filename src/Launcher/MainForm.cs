@@ -366,7 +366,7 @@ public sealed class MainForm : Form
     /// </summary>
     private async Task RecoverConnectionAsync()
     {
-        var serverIp = new Uri(NormalizeUrl(_packUrl.Text)).Host;
+        var serverIp = Uri.TryCreate(NormalizeUrl(_packUrl.Text), UriKind.Absolute, out var pack) ? pack.Host : "";
         TailscaleState? shown = null;
         while (!_lifetime.IsCancellationRequested)
         {

@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using Xunit;
 using static FriendLauncher.TailscaleState;
 
@@ -34,4 +35,41 @@ public class TailscaleTests
         Stubs.Run("Tailscale/tailscale.exe", "down");
         Assert.Equal(new(Disconnected, login), await Status());
     }
+
+    [Fact]
+    public void AMalformedSavedPackAddressStillShowsTheFixAtStart()
+    {
+        using var env = new Env();
+        env.Set("ProgramFiles", Stubs.TempDir()); // Tailscale missing: the fix is its install
+        new Settings { PackUrl = "pas une adresse", InstallDir = Stubs.TempDir() }.Save();
+        MainForm? form = null;
+        var ui = new Thread(() =>
+        {
+            form = new MainForm();
+            SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+            Application.Run(form);
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        bool Shows(string text) => form is { IsHandleCreated: true } &&
+            (bool)form.Invoke(new Func<bool>(() => form.Controls.Cast<Control>().Any(c => c.Text == text)));
+        try
+        {
+            for (int i = 0; i < 100 && !Shows("INSTALLER TAILSCALE"); i++)
+                Thread.Sleep(100);
+            Assert.True(Shows("INSTALLER TAILSCALE"));
+        }
+        finally
+        {
+            form?.Invoke(new Action(form.Close));
+            ui.Join(10_000);
+            File.Delete(Path.Combine(AppContext.BaseDirectory, "Launcher-SPT.json"));
+        }
+    }
+}
+
+/// <summary>Mono's WinForms context posts to the first thread that made a control: this one posts to the form's own.</summary>
+internal sealed class FormContext(Control form) : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback d, object? state) => form.BeginInvoke(d, state);
 }
