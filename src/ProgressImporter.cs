@@ -26,7 +26,7 @@ public sealed record SptProfileRef(string Id, string Nickname, int Level);
 ///   {"templateId":"&lt;24 hex&gt; successMessageText", ...}
 ///   {"templateId":"&lt;24 hex&gt; startedMessageText", ...}
 /// </summary>
-public static partial class ProgressImporter
+public static class ProgressImporter
 {
     private static readonly HttpClient Http = new(new HttpClientHandler
     {
@@ -35,8 +35,7 @@ public static partial class ProgressImporter
     })
     { Timeout = TimeSpan.FromSeconds(60) };
 
-    private static readonly Regex QuestMessagePattern = new("\"templateId\":\\s*\"([0-9a-f]{24}) (successMessageText|startedMessageText|failMessageText)\"");
-    private static Regex QuestMessage() => QuestMessagePattern;
+    private static readonly Regex QuestMessage = new("\"templateId\":\\s*\"([0-9a-f]{24}) (successMessageText|startedMessageText|failMessageText)\"");
 
     /// <summary>Dossiers du jeu officiel pouvant contenir des journaux de notifications.</summary>
     public static List<string> FindLogFolders()
@@ -76,7 +75,7 @@ public static partial class ProgressImporter
             var time = File.GetLastWriteTime(file);
             from = from is null || time < from ? time : from;
             to = to is null || time > to ? time : to;
-            foreach (Match m in QuestMessage().Matches(File.ReadAllText(file)))
+            foreach (Match m in QuestMessage.Matches(File.ReadAllText(file)))
             {
                 string quest = m.Groups[1].Value, state = m.Groups[2].Value;
                 if (!best.TryGetValue(quest, out var cur) || rank[state] >= rank[cur]) best[quest] = state;
