@@ -516,9 +516,9 @@ public sealed class MainForm : Form
     private async Task RefreshServerAsync(Manifest manifest)
     {
         var latency = await Installer.PingAsync(manifest.ServerAddress, CancellationToken.None);
-        if (latency is { } broche)
+        if (latency is { } ms)
         {
-            _serverPill.Set($"En ligne · {broche} ms", Theme.Success);
+            _serverPill.Set($"En ligne · {ms} ms", Theme.Success);
             _serverCard.Set("Serveur", "En ligne", $"{manifest.ServerName} · {manifest.ServerAddress}", Theme.Success);
         }
         else
