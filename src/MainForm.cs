@@ -781,9 +781,8 @@ public sealed class MainForm : Form
 
         SetBusy(false);
         SetStatus("Prêt");
-        var impact = $"Désinstaller SPT supprime TOUT le dossier :{Environment.NewLine}{Environment.NewLine}{_installDir}{Environment.NewLine}{Environment.NewLine}Environ {size / 1e9:0.0} Go de jeu, de mods et de réglages locaux. Tes profils sont sur le serveur : ils ne sont pas touchés. ";
-        var suite = "Il faudra tout réinstaller pour rejouer. Ça ne peut pas être annulé.";
-        using (var dialog = new TypedConfirmDialog("Désinstaller SPT", impact + suite, "SUPPRIMER", "DÉSINSTALLER"))
+        var impact = $"Désinstaller SPT supprime TOUT le dossier :{Environment.NewLine}{Environment.NewLine}{_installDir}{Environment.NewLine}{Environment.NewLine}Environ {size / 1e9:0.0} Go de jeu, de mods et de réglages locaux. Tes profils sont sur le serveur : ils ne sont pas touchés. Il faudra tout réinstaller pour rejouer. Ça ne peut pas être annulé.";
+        using (var dialog = new TypedConfirmDialog("Désinstaller SPT", impact, "SUPPRIMER", "DÉSINSTALLER"))
         {
             if (dialog.ShowDialog(this) != DialogResult.OK)
                 return;
@@ -857,7 +856,7 @@ public sealed class MainForm : Form
         var names = incompatible.Take(12).Select(item =>
         {
             var target = string.Join(" / ", item.Mods.Select(mod => mod.BuiltFor.ToString(3)).Distinct());
-            var label = item.Whole ? item.Entry! : string.Join(", ", item.Mods.Select(mod => mod.Path));
+            var label = item.Whole ? item.Entry : string.Join(", ", item.Mods.Select(mod => mod.Path));
             return $"• {label} (fait pour SPT {target})";
         }).ToList();
         if (incompatible.Count > names.Count)
