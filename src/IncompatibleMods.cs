@@ -89,7 +89,7 @@ public static class IncompatibleMods
     Directory.CreateDirectory(destination);
 
     var movedItems = new List<string>();
-    var failures = new List<(string Entry, string Error)>();
+    var failures = new List<(string Entry, string Reason)>();
     foreach (var item in items)
     {
       try
