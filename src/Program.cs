@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Windows.Forms;
 
 namespace FriendLauncher
