@@ -36,7 +36,7 @@ public sealed class MainForm : Form
     private readonly Panel _details;
     private readonly TextBox _packUrl;
     private readonly TextBox _log;
-    private readonly Image _backgroundImage;
+    private readonly Image? _backgroundImage;
     private Bitmap? _backgroundCache;
 
     private string _installDir;
@@ -232,7 +232,7 @@ public sealed class MainForm : Form
         UpdateFolderLabel();
     }
 
-    private static Image LoadBackground()
+    private static Image? LoadBackground()
     {
         // The stream stays open: GDI+ reads from it for the whole lifetime of the image.
         var resource = typeof(MainForm).Assembly.GetManifestResourceStream("background.png");
@@ -528,7 +528,7 @@ public sealed class MainForm : Form
         }
     }
 
-    private void RefreshCards(Manifest manifest)
+    private void RefreshCards(Manifest? manifest)
     {
         var installer = CreateInstaller();
         if (installer.IsSptInstalled)
@@ -579,7 +579,7 @@ public sealed class MainForm : Form
         SaveSettings();
         SetBusy(true);
         _cts = new CancellationTokenSource();
-        Manifest manifest = null;
+        Manifest? manifest = null;
         try
         {
             var installer = CreateInstaller();
